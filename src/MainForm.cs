@@ -47,7 +47,7 @@ namespace VBIRecorder
             BuildUI();
             ApplyTheme();
             InitVbiDisplay();
-            StartGraph();
+            Load += (s, e) => StartGraph();
         }
 
         private void BuildUI()
@@ -412,7 +412,8 @@ namespace VBIRecorder
                 if (recorderFramesEnabled)
                     RenderVbiFrame(frame);
             }));
-            // The graph starts at form creation so the live preview runs before any recording.
+            // The graph starts once the form has loaded, so that its handlers can BeginInvoke, and
+            // the live preview runs before any recording.
             // BeginRecording only adds file output to this running graph.
             recorder.StartGraph(chkDebug.Checked);
         }
