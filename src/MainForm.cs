@@ -449,6 +449,10 @@ namespace VBIRecorder
             btnBrowse.Enabled = false;
             txtFilename.Enabled = false;
             chkDebug.Enabled = false;
+            // The mode buttons are locked while recording, because a switch to playback stops the
+            // graph under the recording. ResetUI unlocks them.
+            rbRecord.Enabled = false;
+            rbPlay.Enabled = false;
             SetStatus("Recording", StatusState.Active);
             lblTime.Text = "00:00:00";
             txtLog.Clear();
@@ -613,13 +617,18 @@ namespace VBIRecorder
             staleRecorder = null;
             // WaitForStop can block for up to 3000 ms, so it runs on a pool thread to keep the UI
             // responsive. StartGraph is then marshalled back to the UI thread because it creates
-            // controls' callbacks and uses chkDebug.
+            // controls' callbacks and uses chkDebug. By then the user may have switched back to
+            // playback, or a later switch may have started a graph already; either way none starts.
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 // This is null when record mode is chosen without a prior switch to playback. In
                 // that case the new graph starts at once.
                 waiting?.WaitForStop(3000);
-                BeginInvoke(new Action(StartGraph));
+                BeginInvoke(new Action(() =>
+                {
+                    if (rbRecord.Checked && recorder == null)
+                        StartGraph();
+                }));
             });
         }
 
@@ -687,7 +696,11 @@ namespace VBIRecorder
             // The recording is stopped before the graph so the output file is finished while the
             // graph is still running.
             if (isRecording) recorder?.StopRecording();
+            // As in SwitchToPlayMode, events are detached before stopping: the capture and playback
+            // threads can still raise them after this form is gone.
+            recorder?.DetachEvents();
             recorder?.StopGraph();
+            player?.DetachEvents();
             player?.StopPlayback();
             // The bitmap is disposed last, after the recorder and player are stopped, so no new
             // frame should arrive to draw into it.

@@ -43,9 +43,11 @@ namespace VBIRecorder
 
         public void StartPlayback(string filename, int frameSize)
         {
-            stopRequested = false;
             // Each call starts a new thread; a previous playback is not stopped here, so callers
-            // should stop it first.
+            // should stop it first. Its thread is waited for, since it would miss the stop flag
+            // cleared below.
+            playbackThread?.Join();
+            stopRequested = false;
             playbackThread = new Thread(() => RunPlayback(filename, frameSize))
             {
                 IsBackground = true
@@ -56,6 +58,19 @@ namespace VBIRecorder
         public void StopPlayback()
         {
             stopRequested = true;
+        }
+
+        /// <summary>
+        /// Clears all handlers so that subscribers such as a closed form are no longer called from
+        /// the playback thread.
+        /// </summary>
+        public void DetachEvents()
+        {
+            FrameReceived   = null;
+            ElapsedUpdated  = null;
+            StatusMessage   = null;
+            ErrorOccurred   = null;
+            PlaybackStopped = null;
         }
 
         private void RunPlayback(string filename, int frameSize)

@@ -226,9 +226,9 @@ namespace VBIRecorder
             int hr = filter.EnumPins(out IEnumPins enumPins);
             CheckHR(hr, "Can't enumerate pins");
 
-            // The 4-byte block is never freed here, and the enumerator and any non-matching pins
-            // are not released.
-            IntPtr fetched = Marshal.AllocCoTaskMem(4);
+            // No fetched count is needed for one pin at a time. The enumerator and any
+            // non-matching pins are not released.
+            IntPtr fetched = IntPtr.Zero;
             IPin[] pins = new IPin[1];
             while (enumPins.Next(1, pins, fetched) == 0)
             {

@@ -42,6 +42,8 @@ namespace VBIRecorder.Tests
             FileBox.Text = file;
             StartStop.PerformClick();
             Assert.Equal("Stop Recording", StartStop.Text);
+            // The mode can't change while recording: the switch would stop the graph under it.
+            Assert.False(Find<RadioButton>(r => r.Text == "Playback").Enabled);
             Assert.True(WaitFor(() => File.Exists(file) && new FileInfo(file).Length >= 5 * SampleSize));
             StartStop.PerformClick();
             Assert.True(WaitFor(() => StartStop.Text == "Start Recording"));
@@ -56,6 +58,16 @@ namespace VBIRecorder.Tests
             Find<RadioButton>(r => r.Text == "Record").PerformClick();
             Assert.True(WaitFor(() => Log.Text.Contains("Ready.")));
             Assert.Equal("Start Recording", StartStop.Text);
+        }
+
+        [Fact]
+        public void QuickSwitchBackToPlaybackStartsNoLiveGraph()
+        {
+            Find<RadioButton>(r => r.Text == "Playback").PerformClick();
+            Find<RadioButton>(r => r.Text == "Record").PerformClick();
+            Find<RadioButton>(r => r.Text == "Playback").PerformClick();
+
+            Assert.False(WaitFor(() => Log.Text.Contains("Ready."), 1000));
         }
 
         [Fact]
