@@ -87,11 +87,11 @@ namespace VBIRecorder
 
                 byte[] buffer = new byte[frameSize];
                 elapsed.Restart();
-                long playback = 0;
+                long framesPlayed = 0;
 
                 using (FileStream fileIn = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    while (!stopRequested && playback < totalFrames)
+                    while (!stopRequested && framesPlayed < totalFrames)
                     {
                         int bytesRead = fileIn.Read(buffer, 0, frameSize);
                         if (bytesRead < frameSize)
@@ -104,7 +104,7 @@ namespace VBIRecorder
 
                         FrameReceived?.Invoke(frame);
                         ElapsedUpdated?.Invoke(elapsed.Elapsed);
-                        playback++;
+                        framesPlayed++;
                         // Paces playback at roughly 50 frames per second plus the handlers' own
                         // time, not by the capture timestamps.
                         Thread.Sleep(20);

@@ -94,15 +94,15 @@ namespace VBIRecorder
 
                     // The stop window needs its own STA thread with a message loop, because the
                     // main thread blocks on done.Wait().
-                    var stopForm = new Thread(() =>
+                    var stopFormThread = new Thread(() =>
                     {
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
                         Application.Run(new StopForm(recorder, filename));
                     });
-                    stopForm.SetApartmentState(ApartmentState.STA);
-                    stopForm.IsBackground = true;
-                    stopForm.Start();
+                    stopFormThread.SetApartmentState(ApartmentState.STA);
+                    stopFormThread.IsBackground = true;
+                    stopFormThread.Start();
 
                     // Any key press ends the recording as well; the recording-stopped event then
                     // releases the wait.

@@ -280,19 +280,19 @@ namespace VBIRecorder
             /// </summary>
             public int BufferCB(double SampleTime, IntPtr pBuffer, int BufferLen)
             {
-                byte[] rentedBuffer = new byte[BufferLen];
-                Marshal.Copy(pBuffer, rentedBuffer, 0, BufferLen);
+                byte[] buffer = new byte[BufferLen];
+                Marshal.Copy(pBuffer, buffer, 0, BufferLen);
 
                 // Write to file only while recording
                 string filename = recorder.recordingFilename;
                 if (filename != null)
                 {
                     using (var fileOut = new FileStream(filename, FileMode.Append, FileAccess.Write))
-                        fileOut.Write(rentedBuffer, 0, BufferLen);
+                        fileOut.Write(buffer, 0, BufferLen);
                 }
 
                 // Raised for every sample, whether or not recording is on.
-                recorder.FrameReceived?.Invoke(rentedBuffer);
+                recorder.FrameReceived?.Invoke(buffer);
                 return 0;
             }
 
