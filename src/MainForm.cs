@@ -167,7 +167,7 @@ namespace VBIRecorder
             pbVbi = new PictureBox
             {
                 Location = new Point(x, y),
-                Size = new Size(480, 8 * 18),
+                Size = new Size(480, VbiLineHeight * 18),
                 BackColor = Color.Black,
                 SizeMode = PictureBoxSizeMode.StretchImage
             };
@@ -512,14 +512,13 @@ namespace VBIRecorder
 
         private void RenderVbiFrame(byte[] frame)
         {
-            int sampleSize = VbiSampleSize;
             // The frame must hold whole lines of VbiSampleSize bytes. Any trailing partial line is
             // dropped, and a frame shorter than one line is ignored.
-            int lineNum = frame.Length / sampleSize;
-            if (lineNum < 1) return;
+            int lineCount = frame.Length / VbiSampleSize;
+            if (lineCount < 1) return;
 
-            int w = sampleSize;
-            int h = lineNum * VbiLineHeight;
+            int w = VbiSampleSize;
+            int h = lineCount * VbiLineHeight;
             // The bitmap is rebuilt only when the line count changes, which keeps one bitmap alive
             // across frames of the same size.
             if (bmpVbi == null || bmpVbi.Width != w || bmpVbi.Height != h)
@@ -537,10 +536,10 @@ namespace VBIRecorder
             // Each VBI line is repeated VbiLineHeight times so a single sample row shows as an
             // 8-pixel band. For example, 18 lines give 18 * 8 = 144 rows of 1440 bytes, 207,360
             // bytes in all.
-            byte[] row = new byte[w * h];
-            for (int v = 0; v < lineNum; v++)
-                for (int bank = 0; bank < VbiLineHeight; bank++)
-                    Array.Copy(frame, v * sampleSize, row, (v * VbiLineHeight + bank) * w, sampleSize);
+            byte[] pixels = new byte[w * h];
+            for (int v = 0; v < lineCount; v++)
+                for (int repeat = 0; repeat < VbiLineHeight; repeat++)
+                    Array.Copy(frame, v * VbiSampleSize, pixels, (v * VbiLineHeight + repeat) * w, VbiSampleSize);
 
             var rect = new Rectangle(0, 0, w, h);
             var bmpData = bmpVbi.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
@@ -548,14 +547,14 @@ namespace VBIRecorder
             {
                 // Fast path: when each bitmap row is exactly w bytes with no padding, the whole
                 // buffer is contiguous and goes in one copy.
-                System.Runtime.InteropServices.Marshal.Copy(row, 0, bmpData.Scan0, row.Length);
+                Marshal.Copy(pixels, 0, bmpData.Scan0, pixels.Length);
             }
             else
             {
                 // GDI+ may pad each row to a stride wider than w, so rows are copied one at a time
                 // to their own stride offset. Skipping this would shear the image diagonally.
                 for (int r = 0; r < h; r++)
-                    System.Runtime.InteropServices.Marshal.Copy(row, r * w, new IntPtr(bmpData.Scan0.ToInt64() + r * bmpData.Stride), w);
+                    Marshal.Copy(pixels, r * w, new IntPtr(bmpData.Scan0.ToInt64() + r * bmpData.Stride), w);
             }
             bmpVbi.UnlockBits(bmpData);
             pbVbi.Image = bmpVbi;
