@@ -117,11 +117,11 @@ namespace VBIRecorder
             y += 10;
 
             // Status row
-            var lblS = new Label { Text = "Status:", Location = new Point(x, y + 1), AutoSize = true };
+            var lblStatusCaption = new Label { Text = "Status:", Location = new Point(x, y + 1), AutoSize = true };
             lblStatus = new Label { Text = "Ready", Location = new Point(86, y + 1), AutoSize = true };
             y += 22;
 
-            var lblT = new Label { Text = "Time:", Location = new Point(x, y + 2), AutoSize = true };
+            var lblTimeCaption = new Label { Text = "Time:", Location = new Point(x, y + 2), AutoSize = true };
             lblTime = new Label { Text = "00:00:00", Location = new Point(86, y + 2), AutoSize = true, Font = new Font("Courier New", 10, FontStyle.Bold) };
             y += 32;
 
@@ -179,8 +179,8 @@ namespace VBIRecorder
                 lblFile, txtFilename, btnBrowse,
                 chkDebug, chkShowVbi,
                 sep2,
-                lblS, lblStatus,
-                lblT, lblTime,
+                lblStatusCaption, lblStatus,
+                lblTimeCaption, lblTime,
                 btnStartStop,
                 sep3,
                 txtLog,
